@@ -320,7 +320,10 @@ namespace Zalnozo.Logging
                     errorResp.Message = "Invalid";
                    errorResp.StatusCode = ErrorCode.Invalid;
                     break;
-                // Success and any byte outside the enum end here as Unknown with an empty message.
+                // Success keeps the constructor's StatusCode and a null message.
+                case LogClientResponseEnum.Success:
+                    break;
+                // Any byte outside the enum ends here as Unknown with an empty message.
                 default:
                     errorResp.Message = "";
                     errorResp.StatusCode = ErrorCode.Unknown;
