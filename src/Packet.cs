@@ -11,7 +11,7 @@ namespace Zalnozo.Logging
     public class Packet
     {
         //Packet header offsets/sizes
-        public const int HeaderSize = 8;
+        public const int HeaderSize = 10;
 
         public ushort Length { get; set; }
         public byte Config { get; set; }
