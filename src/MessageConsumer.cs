@@ -187,7 +187,7 @@ namespace Zalnozo.Logging
                 {
                     return;
                 }
-                e.Sequence = System.BitConverter.ToUInt32(messageData, Packet.SequenceOffset);
+                e.Sequence = BitConverter.ToUInt32(messageData, Packet.SequenceOffset);
                 e.PID = BitConverter.ToUInt32(messageData, Packet.PidOffset);
                 e.Level = (LogLevel)messageData[Packet.LevelOffset];
                 int offset = Packet.TimeOffset;
@@ -262,7 +262,7 @@ namespace Zalnozo.Logging
             }
             previousSequenceNumber++;
             StringBuilder s = new StringBuilder("Dropped packet(s): " + previousSequenceNumber.ToString());
-            if (currentNumber - (int)previousSequenceNumber > 1)
+            if (currentNumber - previousSequenceNumber > 1)
             {
                 s.Append(" - " + (currentNumber - 1).ToString());
             }

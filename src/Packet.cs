@@ -90,8 +90,8 @@ namespace Zalnozo.Logging
         /// </summary>
         public void AddAuthentication(uint userNameLength, uint passwordLength, string userName, string password)
         {
-            _payload.AddRange(BitConverter.GetBytes((UInt32)userNameLength));
-            _payload.AddRange(BitConverter.GetBytes((UInt32)passwordLength));
+            _payload.AddRange(BitConverter.GetBytes(userNameLength));
+            _payload.AddRange(BitConverter.GetBytes(passwordLength));
             _payload.AddRange(Encoding.ASCII.GetBytes(userName));
             _payload.AddRange(Encoding.ASCII.GetBytes(password));
         }
