@@ -77,11 +77,10 @@ namespace Zalnozo.Logging
                 {
                     continue;
                 }
-                int tempSequence = BitConverter.ToInt32(messageData, Packet.SequenceOffset);
                 LogMessageId messageID = (LogMessageId)messageData[Packet.TypeOffset];
                 // Runs for every message type before dispatch, so gaps are counted across the
                 // whole stream.
-                CheckforDroppedPackets(tempSequence);
+                CheckforDroppedPackets(BitConverter.ToInt32(messageData, Packet.SequenceOffset));
                 switch (messageID)
                 {
                     case LogMessageId.ProcessInfo:
